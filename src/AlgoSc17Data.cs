@@ -1,6 +1,5 @@
 using AlgoBase;
 using AlgoSoySc17;
-using DataIO.LumenX.Utilities;
 using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoSoySc17

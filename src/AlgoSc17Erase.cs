@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using DataIO.LumenX.Utilities;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoPhy;
-using AlgoSpiDesignSc17;
+using AlgoSpiDesignSoySc17;
 using ViperExceptions;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoPhy;
 using AlgoFoundation;
-using AlgoSpiDesignSc17;
+using AlgoSpiDesignSoySc17;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;

@@ -10,10 +10,13 @@ namespace AlgoSoySc17
 
 		public static void WriteDebugLine(string format, params object[] args)
 		{
+			Logger.Info(format, args);
 		}
 
 		public static void WriteDebugTextAndBuffer(string format, byte[] buffer, params object[] args)
 		{
+			Logger.Info(format, args);
+			WriteBufferToLogFile(string.Empty, buffer);
 		}
 
 		/// <summary>
