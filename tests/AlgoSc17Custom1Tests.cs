@@ -53,12 +53,7 @@ namespace AlgoSoySc17.Tests
 			int[] regions, string steps)
 		{
 			var driver = new AlgoSc17Custom1 { FpgaApi = new VhdlMB3_V03Api(), JobProcessEnum = job, JobBceProcessEnum = bce };
-			driver.Init();
-
-			var queue = driver.ConstructOperationQueue(flow, regions);
-
-			Assert.Equal(driver.PreRegionOperations, queue.Take(4).Select(o => o.Operation));
-			Assert.Equal(steps, string.Join(" ", queue.Skip(4).Select(o => o.Type)));
+			Assert.Equal(steps, Bench.QueuedSteps(driver, flow, regions));
 		}
 
 		[Fact]

@@ -46,12 +46,7 @@ namespace AlgoSoySc17.Tests
 		public void RegionQueueFollowsJobAndEraseSelection(JobProgVerifyProcess job, JobBceProcess bce, int regions, string steps)
 		{
 			var driver = new AlgoSc17 { FpgaApi = new VhdlMB3_V03Api(), JobProcessEnum = job, JobBceProcessEnum = bce };
-			driver.Init();
-
-			var queue = driver.ConstructOperationQueue(ExecutionFlowType.Region, Enumerable.Range(0, regions).ToArray());
-
-			Assert.Equal(driver.PreRegionOperations, queue.Take(4).Select(o => o.Operation));
-			Assert.Equal(steps, string.Join(" ", queue.Skip(4).Select(o => o.Type)));
+			Assert.Equal(steps, Bench.QueuedSteps(driver, ExecutionFlowType.Region, Enumerable.Range(0, regions).ToArray()));
 		}
 
 		[Fact]

@@ -38,6 +38,17 @@ namespace AlgoSoySc17.Tests
 			Runner.Run(flow);
 		}
 
+		/// <summary>
+		/// Init, then the queue's step types after the four setup operations, which come first.
+		/// </summary>
+		public static string QueuedSteps(AlgoSc17 driver, ExecutionFlowType flow, int[] regions)
+		{
+			driver.Init();
+			var queue = driver.ConstructOperationQueue(flow, regions);
+			Xunit.Assert.Equal(driver.PreRegionOperations, queue.Take(4).Select(o => o.Operation));
+			return string.Join(" ", queue.Skip(4).Select(o => o.Type));
+		}
+
 		public string RegionFile(int index) => Path.Combine(_folder, $"region{index}.bin");
 
 		public static byte[] Data(int length, int seed = 1)
