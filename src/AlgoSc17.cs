@@ -257,12 +257,13 @@ In this case the programmer will skip the default initialization and try to exec
                         operations.Enqueue(new DriverOperation(DriverOperationType.VerifyAdvanced, null, enabledRegions));
                     }
                 }
-                // The Program_Verify job, the default set in the constructor, queues only a verify
-                // step here.
+                // The Program_Verify job, the default set in the constructor, queues program and
+                // verify without an erase.
                 if (jobProcess == Convert.ToInt32(JobProgVerifyProcess.Program_Verify))
                 {
                     if (enabledRegions != null && enabledRegions.Length != 0)
                     {
+                        operations.Enqueue(new DriverOperation(DriverOperationType.ProgramAdvanced, null, enabledRegions));
                         operations.Enqueue(new DriverOperation(DriverOperationType.VerifyAdvanced, null, enabledRegions));
                     }
                 }

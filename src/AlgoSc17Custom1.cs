@@ -155,8 +155,8 @@ In this case the programmer will skip the default initialization and try to exec
 
 			// Add order fixes the region index: CPU Flash is 0 and CMDSEQ Flash is 1. Program and
 			// Verify entries below, and the partition operations, depend on these indices. The
-			// first argument matches CPU_FLASH_CTRL_BASE_ADDRESS (0x2D600).
-			CpuFlash = new AlgoSc17Flash(@"CPU Flash", 0x0002_D600, 0x0000_0000, CpuFlashSize, 0xFF, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
+			// first argument matches the CPU control base that AlgoSc17Erase erases (0x2D400).
+			CpuFlash = new AlgoSc17Flash(@"CPU Flash", 0x0002_D400, 0x0000_0000, CpuFlashSize, 0xFF, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
 			MemoryRegions.Add(CpuFlash);
 
 			// 0x2D000 matches FLASH_CTRL_BASE_ADDRESS.

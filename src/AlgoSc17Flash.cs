@@ -102,6 +102,7 @@ namespace AlgoSoySc17
 
                 Sc17Helper.WriteDebugLine(
                     $"DUT{_parms.DutId}: Leaving EndWrite (Program) addr {_startOffset:X}, length {_inputDataLen:X}");
+                _startOffset += _inputDataLen;
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
@@ -347,8 +348,8 @@ namespace AlgoSoySc17
 
             public void Read(IMultiSlice dataSlice)
             {
-                // Slice count times region slice size. Every Read in a range starts at the same
-                // _readStartAddress, which is set only in BeginRange.
+                // Slice count times region slice size. Each Read in a range starts where the one
+                // before it ended.
                 var dataCount = (uint)(dataSlice.NumberOfSlices * _currentRegion.SliceSizeBytes);
 
                 Sc17Helper.WriteDebugLine(
@@ -366,6 +367,7 @@ namespace AlgoSoySc17
 
                 Sc17Helper.WriteDebugLine(
                     $"DUT{_parms.DutId}: Leaving Read: addr {_readStartAddress:X}, length {dataCount:X}");
+                _readStartAddress += dataCount;
             }
 
             public void BeginRange(IMemoryRegion region, long startSliceIndex)

@@ -97,43 +97,65 @@ namespace Host
 			}
 		}
 
+		/// <summary>The programmer's data buffer: a range goes through it in chunks of this many bytes.</summary>
+		public const int BufferSize = 0x8000;
+
 		/// <summary>
-		/// Streams data to a consuming operation: the data padded with the blank byte to whole
-		/// slices goes into the programmer's data buffer as one multi-slice.
+		/// Streams data to a consuming operation: the data, padded with the blank byte to whole
+		/// slices, goes through the programmer's data buffer one multi-slice chunk at a time.
 		/// </summary>
 		private void Feed(IConsumeDataV3 operation, MemoryRegionV4 region, byte[] data)
 		{
 			var slices = (data.Length + region.SliceSizeBytes - 1) / region.SliceSizeBytes;
 			var buffer = Enumerable.Repeat(region.BlankState, (int)(slices * region.SliceSizeBytes)).ToArray();
 			data.CopyTo(buffer, 0);
-			var slice = new MultiSlice(slices, buffer);
 
 			operation.BeginRange(region, 0);
-			_driver.FpgaApiMb3V03.DataBuffer = buffer;
-			operation.BeginWrite(slice);
-			operation.EndWrite(slice);
+			foreach (var slice in Chunks(region, slices, buffer))
+			{
+				_driver.FpgaApiMb3V03.DataBuffer = slice.Data;
+				operation.BeginWrite(slice);
+				operation.EndWrite(slice);
+			}
 			operation.EndRange(Array.Empty<int>());
 		}
 
 		private static byte[] Read(MemoryRegionV4 region)
 		{
 			var operation = region.Operations.OfType<IProduceDataV3>().First();
-			var slice = new MultiSlice(region.SliceCount, new byte[region.SliceCount * region.SliceSizeBytes]);
+			var data = new byte[region.SliceCount * region.SliceSizeBytes];
 			operation.BeginRange(region, 0);
-			operation.Read(slice);
+			foreach (var slice in Chunks(region, region.SliceCount, data))
+			{
+				operation.Read(slice);
+				slice.Data.CopyTo(data, slice.SliceOffset * region.SliceSizeBytes);
+			}
 			operation.EndRange(Array.Empty<int>());
-			return slice.Data;
+			return data;
+		}
+
+		/// <summary>The slices of a range, as copies of their part of data, at most a buffer each.</summary>
+		private static IEnumerable<MultiSlice> Chunks(MemoryRegionV4 region, long slices, byte[] data)
+		{
+			var perChunk = Math.Max(1, BufferSize / region.SliceSizeBytes);
+			for (long first = 0; first < slices; first += perChunk)
+			{
+				var count = Math.Min(perChunk, slices - first);
+				yield return new MultiSlice(first, count,
+					data.AsSpan((int)(first * region.SliceSizeBytes), (int)(count * region.SliceSizeBytes)).ToArray());
+			}
 		}
 
 		private class MultiSlice : IMultiSlice
 		{
-			public MultiSlice(long numberOfSlices, byte[] data)
+			public MultiSlice(long sliceOffset, long numberOfSlices, byte[] data)
 			{
+				SliceOffset = sliceOffset;
 				NumberOfSlices = numberOfSlices;
 				Data = data;
 			}
 
-			public long SliceOffset => 0;
+			public long SliceOffset { get; }
 			public long NumberOfSlices { get; }
 			public long Length => Data.Length;
 			public byte[] Data { get; }

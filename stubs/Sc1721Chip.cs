@@ -1,6 +1,7 @@
 // STAND-IN for the SC1721 chip in the programmer's socket: a register file with the few rules the
 // driver relies on (boot, PLL lock, flash controller ready) and one flash store per flash
-// controller. The socket can be kept in a folder between runs, one file per control base.
+// controller, whose programming only clears bits. The socket can be kept in a folder between
+// runs, one file per control base.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -87,7 +88,12 @@ namespace AlgoPhy
 		{
 			if ((FlashEnable(controlBase) & 0x02) == 0) return NotEnabled;
 			if (!InRange(address, length) || data.Length < length) return OutOfRange;
-			Array.Copy(data, 0, Store(controlBase), address, length);
+			// Programming only clears bits: a bit that is 0 stays 0 until its sector is erased.
+			var store = Store(controlBase);
+			for (var i = 0; i < length; i++)
+			{
+				store[address + i] &= data[i];
+			}
 			return 0;
 		}
 

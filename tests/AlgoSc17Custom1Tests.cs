@@ -9,7 +9,7 @@ namespace AlgoSoySc17.Tests
 {
 	public class AlgoSc17Custom1Tests
 	{
-		private const uint Cpu = 0x2D600, CmdSeq = 0x2D000;
+		private const uint Cpu = 0x2D400, CmdSeq = 0x2D000;
 
 		private static AlgoSc17Custom1 Custom1(Bench bench, JobProgVerifyProcess job) => bench.Driver<AlgoSc17Custom1>(job);
 
@@ -17,6 +17,8 @@ namespace AlgoSoySc17.Tests
 		public void ProductionProgramWritesTheCpuImageToBothPartitions()
 		{
 			using var bench = new Bench();
+			// An older image: the erase must clear the flash the CPU region programs.
+			bench.Run(Custom1(bench, JobProgVerifyProcess.EraseProgramAndVerify), ExecutionFlowType.Production, (0, Bench.Data(5000, 4)));
 			Bench.Data(0x1000, 3).CopyTo(bench.Chip.Store(CmdSeq), 0x2000);
 			var cpu = Bench.Data(5000, 1);
 			var cmdSeq = Bench.Data(3000, 2);

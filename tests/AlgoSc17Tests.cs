@@ -19,16 +19,17 @@ namespace AlgoSoySc17.Tests
 		public void ProgramBacksUpErasesAndWritesBothRegions()
 		{
 			using var bench = new Bench();
+			// The host streams a range in chunks of HostRunner.BufferSize bytes.
 			var old = Bench.Data(0x3000, 7);
-			old.CopyTo(bench.Chip.Store(Cpu), 0x5000);
-			var cpu = Bench.Data(5000, 1);
+			old.CopyTo(bench.Chip.Store(Cpu), 0x15000);
+			var cpu = Bench.Data(0x9000, 1);
 			var cmdSeq = Bench.Data(3000, 2);
 
 			bench.Run(Sc17(bench, JobProgVerifyProcess.Erase_Program_Verify), ExecutionFlowType.Region, (0, cpu), (1, cmdSeq));
 
-			Assert.Equal(old, bench.Runner.Backup[0].AsSpan(0x5000, 0x3000).ToArray());
+			Assert.Equal(old, bench.Runner.Backup[0].AsSpan(0x15000, 0x3000).ToArray());
 			Assert.Equal(cpu, bench.Flash(Cpu, 0, cpu.Length));
-			Assert.All(bench.Flash(Cpu, 0x5000, 0x3000), b => Assert.Equal(0xFF, b));
+			Assert.All(bench.Flash(Cpu, 0x15000, 0x3000), b => Assert.Equal(0xFF, b));
 			Assert.Equal(cmdSeq, bench.Flash(CmdSeq, 0, cmdSeq.Length));
 		}
 
@@ -41,7 +42,7 @@ namespace AlgoSoySc17.Tests
 		[InlineData(JobProgVerifyProcess.Erase_Program_Verify, JobBceProcess.BlankCheck, 2, "BlankCheck ProgramAdvanced VerifyAdvanced")]
 		[InlineData(JobProgVerifyProcess.Erase_Program_Verify, JobBceProcess.EraseBlankCheckProgramVerify, 0,
 			"CheckAndBackup RunSingleOperation BlankCheck")]
-		[InlineData(JobProgVerifyProcess.Program_Verify, JobBceProcess.Erase, 2, "VerifyAdvanced")]
+		[InlineData(JobProgVerifyProcess.Program_Verify, JobBceProcess.Erase, 2, "ProgramAdvanced VerifyAdvanced")]
 		[InlineData(JobProgVerifyProcess.Program_Verify, JobBceProcess.Erase, 0, "")]
 		public void RegionQueueFollowsJobAndEraseSelection(JobProgVerifyProcess job, JobBceProcess bce, int regions, string steps)
 		{
@@ -63,14 +64,16 @@ namespace AlgoSoySc17.Tests
 		}
 
 		[Fact]
-		public void VerifyPassesOnAProgrammedChipAndFailsOnAChangedByte()
+		public void ProgramVerifyWritesTheChipAndFailsOnAChangedByte()
 		{
 			using var bench = new Bench();
 			var cpu = Bench.Data(5000);
-			cpu.CopyTo(bench.Chip.Store(Cpu), 0);
+			bench.Run(Sc17(bench, JobProgVerifyProcess.Program_Verify), ExecutionFlowType.Region, (0, cpu));
+			Assert.Equal(cpu, bench.Flash(Cpu, 0, cpu.Length));
 			bench.Run(Sc17(bench, JobProgVerifyProcess.Program_Verify), ExecutionFlowType.Region, (0, cpu));
 
-			cpu[4999] ^= 1;
+			// Without an erase, bits that are 0 on the chip can't be set.
+			cpu[4999] = (byte)~cpu[4999];
 			var e = Assert.Throws<ViperException>(() =>
 				bench.Run(Sc17(bench, JobProgVerifyProcess.Program_Verify), ExecutionFlowType.Region, (0, cpu)));
 
