@@ -4,13 +4,12 @@ using AlgoPhy;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using Xunit;
+using static AlgoSoySc17.Tests.Bench;
 
 namespace AlgoSoySc17.Tests
 {
 	public class AlgoSc17Custom1Tests
 	{
-		private const uint Cpu = 0x2D400, CmdSeq = 0x2D000;
-
 		private static AlgoSc17Custom1 Custom1(Bench bench, JobProgVerifyProcess job) => bench.Driver<AlgoSc17Custom1>(job);
 
 		[Fact]

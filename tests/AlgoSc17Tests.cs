@@ -6,13 +6,12 @@ using DataIO.Viper.DriverInterface.Driver;
 using Newtonsoft.Json.Linq;
 using ViperExceptions;
 using Xunit;
+using static AlgoSoySc17.Tests.Bench;
 
 namespace AlgoSoySc17.Tests
 {
 	public class AlgoSc17Tests
 	{
-		private const uint Cpu = 0x2D400, CmdSeq = 0x2D000;
-
 		private static AlgoSc17 Sc17(Bench bench, JobProgVerifyProcess job) => bench.Driver<AlgoSc17>(job);
 
 		[Fact]

@@ -15,6 +15,9 @@ namespace AlgoSoySc17.Tests
 	/// </summary>
 	public sealed class Bench : IDisposable
 	{
+		/// <summary>The control bases of the CPU and CMDSEQ flash controllers, for both drivers.</summary>
+		public const uint Cpu = 0x2D400, CmdSeq = 0x2D000;
+
 		private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
 		public VhdlMB3_V03Api Api { get; } = new VhdlMB3_V03Api();
