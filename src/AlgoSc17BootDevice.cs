@@ -58,7 +58,7 @@ namespace AlgoSoySc17
             Thread.Sleep(50);
 
             //Set SPI clock to determined baudrate before getting next steps
-            _parms.AlgoSpiDesignSc17.InitializeInterface(2000000);
+            _parms.AlgoSpiDesignSc17.InitializeInterface(Sc17Const.SCK_INIT_FREQ_2MHZ);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)

@@ -118,7 +118,7 @@ In this case the programmer will skip the default initialization and try to exec
 
 				SckFrequency = SckFrequency,
 				PageSize = (uint)PageSize,
-				SectorSize = 4096,
+				SectorSize = Sc17Const.FLASH_SECT_SIZE,
 
 				CpuFlashSize = CpuFlashSize,
 				CmdSeqFlashSize = CmdSeqFlashSize,
@@ -156,11 +156,10 @@ In this case the programmer will skip the default initialization and try to exec
 			// Add order fixes the region index: CPU Flash is 0 and CMDSEQ Flash is 1. Program and
 			// Verify entries below, and the partition operations, depend on these indices. The
 			// first argument matches the CPU control base that AlgoSc17Erase erases (0x2D400).
-			CpuFlash = new AlgoSc17Flash(@"CPU Flash", 0x0002_D400, 0x0000_0000, CpuFlashSize, 0xFF, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
+			CpuFlash = new AlgoSc17Flash(@"CPU Flash", 0x0002_D400, 0x0000_0000, CpuFlashSize, Sc17Const.FLASH_BLANK_BYTE, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
 			MemoryRegions.Add(CpuFlash);
 
-			// 0x2D000 matches FLASH_CTRL_BASE_ADDRESS.
-			CmdSeqFlash = new AlgoSc17Flash(@"CMDSEQ Flash", 0x0002_D000, 0x0000_0000, CmdSeqFlashSize, 0xFF, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
+			CmdSeqFlash = new AlgoSc17Flash(@"CMDSEQ Flash", Sc17Const.FLASH_CTRL_BASE_ADDRESS, 0x0000_0000, CmdSeqFlashSize, Sc17Const.FLASH_BLANK_BYTE, regionSettings, FpgaApiMb3V03, Sc17Parms, 0);
 			MemoryRegions.Add(CmdSeqFlash);
 		}
 

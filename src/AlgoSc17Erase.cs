@@ -37,7 +37,7 @@ namespace AlgoSoySc17
             UInt32 cmdSeqFlashStart = (UInt32)((_parms.SkipErasingOfFirstSector == true) ? (_parms.SectorSize) : (0));
 
             //Erase CMDSEQ Flash
-            UInt32 error = EraseFlash(0x2D000, cmdSeqFlashStart, cmdSeqFlashEnd, "CMDSEQ");
+            UInt32 error = EraseFlash(Sc17Const.FLASH_CTRL_BASE_ADDRESS, cmdSeqFlashStart, cmdSeqFlashEnd, "CMDSEQ");
             if (error != 0)
             {
                 throw new ViperException(ErrorCodes.AlgoDriverPerformBlockEraseFailed, $"DUT{_parms.DutId}: Block Erase failed for CMDSEQ Flash. Error code 0x{error:X}.");
@@ -95,7 +95,7 @@ namespace AlgoSoySc17
             UInt32 resRdReg = 0;
             // FLASH_ENABLE_REG is read once, and every sector write is built from that single
             // value, so changes the chip makes between sectors are not picked up.
-            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref resRdReg, flashControlBase + 0x14); // FLASH_ENABLE_REG = 0x14
+            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref resRdReg, flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET);
 
             if (response.Fail)
             {
@@ -103,7 +103,7 @@ namespace AlgoSoySc17
             }
 
             //Erase Sectors
-            for (UInt32 sectorAddr = flashStart; sectorAddr < flashSize && nErr == 0; sectorAddr += 4096) // 4kByte sectors
+            for (UInt32 sectorAddr = flashStart; sectorAddr < flashSize && nErr == 0; sectorAddr += Sc17Const.FLASH_SECT_SIZE) // 4kByte sectors
             {
                 // Count through the sectors
                 UInt32 data;
@@ -112,14 +112,14 @@ namespace AlgoSoySc17
                 if (sectorAddr == 0x0000 || sectorAddr == 0x1000)
                 {
                     // Clear bit 4 to 0, set Erase bit (2) to 1
-                    data = (resRdReg & ~0x10U) | 0x04U;
+                    data = (resRdReg & ~Sc17Const.FLASH_ENABLE_BOOT_PROTECT) | Sc17Const.FLASH_ENABLE_SERASE;
                 }
                 else
                 {
                     // Set Erase bit (2) to 1
-                    data = resRdReg | 0x04U;
+                    data = resRdReg | Sc17Const.FLASH_ENABLE_SERASE;
                 }
-                response = _parms.AlgoSpiDesignSc17.WriteData32(flashControlBase + 0x14, data); // FLASH_ENABLE_REG = 0x14
+                response = _parms.AlgoSpiDesignSc17.WriteData32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET, data);
                 if (response.Fail)
                 {
                     throw new ViperException(ErrorCodes.AlgoDriverPerformBlockEraseFailed, $"DUT{_parms.DutId}: Writing FLASH_ENABLE_REG for {flashName} Flash failed. {response.ResponseString}.");

@@ -118,21 +118,20 @@ namespace AlgoSoySc17
                 // Read initial value of flash enable register
                 _initialValueOfFlashEnableReg = 0;
                 var response =
-                    _parms.AlgoSpiDesignSc17.ReadData32(ref _initialValueOfFlashEnableReg, _flashRegBase + 0x14);
+                    _parms.AlgoSpiDesignSc17.ReadData32(ref _initialValueOfFlashEnableReg, _flashRegBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET);
                 if (response.Fail)
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAILURE,
                         $"DUT{_parms.DutId}: Failed to read FLASH_ENABLE_REG. {response.ResponseString}.");
                 }
 
-                // Clear interrupt bit
                 uint flashEnableWrRegVal;
                 // Bit 0x10 is cleared and bit 0x2 is set. All other bits keep the value that was
                 // read.
-                flashEnableWrRegVal = _initialValueOfFlashEnableReg & ~0x10u;
-                flashEnableWrRegVal = flashEnableWrRegVal | 0x2; // set AHB mode
+                flashEnableWrRegVal = _initialValueOfFlashEnableReg & ~Sc17Const.FLASH_ENABLE_BOOT_PROTECT;
+                flashEnableWrRegVal = flashEnableWrRegVal | Sc17Const.FLASH_ENABLE_WRITE;
                 response =
-                    _parms.AlgoSpiDesignSc17.WriteData32(_flashRegBase + 0x14, flashEnableWrRegVal);
+                    _parms.AlgoSpiDesignSc17.WriteData32(_flashRegBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET, flashEnableWrRegVal);
                 if (response.Fail)
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DUT_PROGRAM_ERROR,
@@ -147,7 +146,7 @@ namespace AlgoSoySc17
             public void EndRange(int[] rangeCrc)
             {
                 // Restore initial state of flash enable register
-                var response = _parms.AlgoSpiDesignSc17.WriteData32(_flashRegBase + 0x14, _initialValueOfFlashEnableReg);
+                var response = _parms.AlgoSpiDesignSc17.WriteData32(_flashRegBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET, _initialValueOfFlashEnableReg);
                 if (response.Fail)
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.DUT_PROGRAM_ERROR,
@@ -438,7 +437,7 @@ namespace AlgoSoySc17
                 _buffer = new byte[_pageSize];
                 for (int i = 0; i < _buffer.Length; ++i)
                 {
-                    _buffer[i] = 0xFF;
+                    _buffer[i] = Sc17Const.FLASH_BLANK_BYTE;
                 }
             }
 

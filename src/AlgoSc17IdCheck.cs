@@ -45,9 +45,7 @@ namespace AlgoSoySc17
         public void Run()
         {
             uint idValue = 0;
-            uint reg = 0x0;
-
-            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref idValue, reg);
+            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref idValue, Sc17Const.GC_CHIP_ID);
             if (response.Fail)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAILURE,
@@ -56,7 +54,7 @@ namespace AlgoSoySc17
 
             // The top byte must be 0x17, or the ID is rejected whatever ChipId is set to. Only an
             // accepted value is stored in _deviceData.DevId.
-            if ((idValue & 0xFF000000) != 0x17000000)
+            if ((idValue & Sc17Const.SC17_FAMILY_ID_MASK) != Sc17Const.SC17_FAMILY_ID)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAILURE,
                                          $"DUT{_parms.DutId}: Chip ID value 0x{idValue:X8} unknown.");
@@ -69,7 +67,7 @@ namespace AlgoSoySc17
             // The low 4 bits are masked off on both sides. For example, 0x17000A23 matches an
             // expected 0x17000A20.
             if (ChipId != 0 &&
-                ((_deviceData.DevId & 0xFFFFFFF0) != (ChipId & 0xFFFFFFF0)))
+                ((_deviceData.DevId & Sc17Const.CHIP_ID_MASK) != (ChipId & Sc17Const.CHIP_ID_MASK)))
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.CHIPID_ERROR,
                     $"DUT{_parms.DutId}: CHIP ID error. Expected=0x{ChipId:X8} <-> Actual:0x{_deviceData.DevId:X8}.");

@@ -42,10 +42,10 @@ namespace AlgoSoySc17
 
         public void Run()
         {
-            var cmdSeqStatus = ReadRegister32(0x2C204);
+            var cmdSeqStatus = ReadRegister32(Sc17Const.REG_CMDSEQ_STATUS_ADDRESS);
             // If bit 25 of the command-sequence status is clear, the chip is taken to be running
             // firmware. The whole clock and interface setup below is then skipped.
-            if ((cmdSeqStatus & 0x2000000) == 0)
+            if ((cmdSeqStatus & Sc17Const.CMDSEQ_STATUS_ERROR0_MASK) == 0)
             {
                 Logger.Info($"DUT {_parms.DutId}: probably executing firmware (CMDSEQ_STATUS_REG=0x{cmdSeqStatus:X8}).");
                 _deviceData.HasFw = true;
@@ -63,15 +63,15 @@ namespace AlgoSoySc17
                 // dumbed-down checking of the registers we expect to be present
                 ReadAndCompareRegister32(0xF4, 0x00, 0xFFFFFFFF);
                 // Each write follows a read that expects the register next to it to be zero.
-                WriteRegister32(0xF0, 0x1234BEEF);
+                WriteRegister32(0xF0, Sc17Const.GC_LOCKUNLOCK_UNLOCK_VALUE);
                 ReadAndCompareRegister32(0xD8, 0x00, 0xFFFFFFFF);
-                WriteRegister32(0xD4, 0x05C0BEEF);
+                WriteRegister32(0xD4, Sc17Const.GC_OSCWD_LOCKUNLOCK_UNLOCK_VALUE);
                 ReadAndCompareRegister32(0x474, 0x00, 0xFFFFFFFF);
-                WriteRegister32(0x470, 0x1234BEEF);
+                WriteRegister32(0x470, Sc17Const.GC_LOCKUNLOCK_UNLOCK_VALUE);
 
                 ReadAndCompareRegister32(0x21D04, 0x00, 0xFFFFFFFF);
                 Thread.Sleep(10);
-                WriteRegister32(0x21D00, 0x1234BEEF);
+                WriteRegister32(0x21D00, Sc17Const.GC_LOCKUNLOCK_UNLOCK_VALUE);
                 WriteRegister32(0x2C210, 0x003F000E);
 
                 WriteRegister32(0x400, 0x00);
@@ -155,7 +155,7 @@ namespace AlgoSoySc17
 
             // Both paths reach this point, whether or not firmware was found. The second
             // controller is enabled only when CpuFlashSize is nonzero.
-            EnableInternalFlash(0x2D000);
+            EnableInternalFlash(Sc17Const.FLASH_CTRL_BASE_ADDRESS);
             if (_parms.CpuFlashSize != 0)
             {
                 EnableInternalFlash(0x2D400);
@@ -220,33 +220,33 @@ namespace AlgoSoySc17
         private void EnableInternalFlash(uint flashControlBase)
         {
 
-            var macActive = ReadRegister32(flashControlBase + 0x04);
+            var macActive = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET);
             Sc17Helper.WriteDebugLine( 
-                       $"DUT{_parms.DutId}: ### address=0x{flashControlBase + 0x04:X8} = {macActive:X8} ###");
+                       $"DUT{_parms.DutId}: ### address=0x{flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET:X8} = {macActive:X8} ###");
             // A nonzero value at base+0x04 gets the key word written to base+0x00 to take the
             // macro out of reset.
             if (macActive != 0) // if already in reset mode
             {
                 // take it out of reset
-                WriteRegister32(flashControlBase + 0x0, 0xCF61F1A5);
+                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKUNLOCK_OFFSET, Sc17Const.FLASH_CTRL_LOCKUNLOCK_UNLOCK_VALUE);
             }
 
             // make sure there's no reset
-            var flashEnableWrReg = ReadRegister32(flashControlBase + 0x08);
+            var flashEnableWrReg = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET);
             // If bit 0 of base+0x08 is set, it is cleared. The other bits are written back as they
             // were read.
-            if ((flashEnableWrReg & 0x1) != 0x0)
+            if ((flashEnableWrReg & Sc17Const.FLASH_MODE_PAGEMODE_MASK) != 0x0)
             {
-                flashEnableWrReg = flashEnableWrReg & 0xFFFFFFFE;
-                WriteRegister32(flashControlBase + 0x08, flashEnableWrReg);
+                flashEnableWrReg = flashEnableWrReg & ~Sc17Const.FLASH_MODE_PAGEMODE_MASK;
+                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET, flashEnableWrReg);
             }
 
-            flashEnableWrReg = ReadRegister32(flashControlBase + 0x0c);
+            flashEnableWrReg = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET);
             // Enable flash
-            if ((flashEnableWrReg & 0x1) != 0x1)
+            if ((flashEnableWrReg & Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK) != Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK)
             {
-                flashEnableWrReg = flashEnableWrReg | 0x1;
-                WriteRegister32(flashControlBase + 0x0c, flashEnableWrReg);
+                flashEnableWrReg = flashEnableWrReg | Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK;
+                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET, flashEnableWrReg);
 
                 // wait for flash macro to be ready
                 uint flashReady = 0;
@@ -254,20 +254,20 @@ namespace AlgoSoySc17
                 for (i = 0; i < 100; i++)
                 {
                     Thread.Sleep(10);
-                    flashReady = ReadRegister32(flashControlBase + 0x10);
+                    flashReady = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_STATUS_CTRL_OFFSET);
                     // Both bit 31 and bit 0 of base+0x10 must be set. The poll runs up to 100
                     // times at 10 ms, about 1 s.
-                    if ((flashReady & 0x80000001) == 0x80000001) break;
+                    if ((flashReady & Sc17Const.FLASH_STATUS_CTRL_RDY_MASK) == Sc17Const.FLASH_STATUS_CTRL_RDY_MASK) break;
                 }
                 if (i == 100)
                 {
                     throw new ViperException(AlgoFoundation.ErrorCodes.VERIFY_FAILURE,
-                        $"DUT{_parms.DutId}: Flash macro not ready! (0x{flashControlBase + 0x10:X8} = 0x{flashReady:X8})");
+                        $"DUT{_parms.DutId}: Flash macro not ready! (0x{flashControlBase + Sc17Const.REG_FLASH_CTRL_STATUS_CTRL_OFFSET:X8} = 0x{flashReady:X8})");
                 }
             }
 
             // This is written every time, including when the macro was already enabled.
-            WriteRegister32(flashControlBase + 0x2C, 0x73);
+            WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_IRQ_ENABLE_OFFSET, 0x73);
         }
 
         public bool Validate(Collection<DriverValidationError> errors)
