@@ -334,10 +334,10 @@ In this case the programmer will skip the default initialization and try to exec
             deviceInfo.Add("CHIPID", "0x" + Sc17Data.DevId.ToString("X"));
 
             //create the object and initialize it with the device IDs
-            var gpb = new { Version = 2, DeviceInfo = deviceInfo, RegionData = regionData };
+            var deviceReport = new { Version = 2, DeviceInfo = deviceInfo, RegionData = regionData };
 
             //serialize the object and store it into a JSON string
-            string deviceStatistic = JsonConvert.SerializeObject(gpb);
+            string deviceStatistic = JsonConvert.SerializeObject(deviceReport);
 
             // The ID is cleared after reporting, so a second call without a new boot reports 0x0.
             Sc17Data.Reset();

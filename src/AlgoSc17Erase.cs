@@ -84,18 +84,17 @@ namespace AlgoSoySc17
         }
 
         /// <summary>
-        /// flashSize is used as an exclusive end address, not a length, because the loop starts at
-        /// flashStart. Erasing stops at the first sector that returns a nonzero code, and that code
-        /// is returned.
+        /// Erases the sectors from flashStart up to the exclusive end address flashEnd. Erasing
+        /// stops at the first sector that returns a nonzero code, and that code is returned.
         /// </summary>
-        private UInt32 EraseFlash(UInt32 flashControlBase, UInt32 flashStart, UInt32 flashSize, string flashName)
+        private UInt32 EraseFlash(UInt32 flashControlBase, UInt32 flashStart, UInt32 flashEnd, string flashName)
         {
             UInt32 nErr = 0;
 
-            UInt32 resRdReg = 0;
+            UInt32 flashEnableValue = 0;
             // FLASH_ENABLE_REG is read once, and every sector write is built from that single
             // value, so changes the chip makes between sectors are not picked up.
-            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref resRdReg, flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET);
+            var response = _parms.AlgoSpiDesignSc17.ReadData32(ref flashEnableValue, flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET);
 
             if (response.Fail)
             {
@@ -103,7 +102,7 @@ namespace AlgoSoySc17
             }
 
             //Erase Sectors
-            for (UInt32 sectorAddr = flashStart; sectorAddr < flashSize && nErr == 0; sectorAddr += Sc17Const.FLASH_SECT_SIZE) // 4kByte sectors
+            for (UInt32 sectorAddr = flashStart; sectorAddr < flashEnd && nErr == 0; sectorAddr += Sc17Const.FLASH_SECT_SIZE) // 4kByte sectors
             {
                 // Count through the sectors
                 UInt32 data;
@@ -112,12 +111,12 @@ namespace AlgoSoySc17
                 if (sectorAddr == 0x0000 || sectorAddr == 0x1000)
                 {
                     // Clear bit 4 to 0, set Erase bit (2) to 1
-                    data = (resRdReg & ~Sc17Const.FLASH_ENABLE_BOOT_PROTECT) | Sc17Const.FLASH_ENABLE_SERASE;
+                    data = (flashEnableValue & ~Sc17Const.FLASH_ENABLE_BOOT_PROTECT) | Sc17Const.FLASH_ENABLE_SERASE;
                 }
                 else
                 {
                     // Set Erase bit (2) to 1
-                    data = resRdReg | Sc17Const.FLASH_ENABLE_SERASE;
+                    data = flashEnableValue | Sc17Const.FLASH_ENABLE_SERASE;
                 }
                 response = _parms.AlgoSpiDesignSc17.WriteData32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_ENABLE_OFFSET, data);
                 if (response.Fail)

@@ -220,33 +220,33 @@ namespace AlgoSoySc17
         private void EnableInternalFlash(uint flashControlBase)
         {
 
-            var macActive = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET);
+            var lockStatus = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET);
             Sc17Helper.WriteDebugLine( 
-                       $"DUT{_parms.DutId}: ### address=0x{flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET:X8} = {macActive:X8} ###");
+                       $"DUT{_parms.DutId}: ### address=0x{flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKSTATUS_OFFSET:X8} = {lockStatus:X8} ###");
             // A nonzero value at base+0x04 gets the key word written to base+0x00 to take the
             // macro out of reset.
-            if (macActive != 0) // if already in reset mode
+            if (lockStatus != 0) // if already in reset mode
             {
                 // take it out of reset
                 WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_LOCKUNLOCK_OFFSET, Sc17Const.FLASH_CTRL_LOCKUNLOCK_UNLOCK_VALUE);
             }
 
             // make sure there's no reset
-            var flashEnableWrReg = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET);
+            var registerValue = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET);
             // If bit 0 of base+0x08 is set, it is cleared. The other bits are written back as they
             // were read.
-            if ((flashEnableWrReg & Sc17Const.FLASH_MODE_PAGEMODE_MASK) != 0x0)
+            if ((registerValue & Sc17Const.FLASH_MODE_PAGEMODE_MASK) != 0x0)
             {
-                flashEnableWrReg = flashEnableWrReg & ~Sc17Const.FLASH_MODE_PAGEMODE_MASK;
-                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET, flashEnableWrReg);
+                registerValue = registerValue & ~Sc17Const.FLASH_MODE_PAGEMODE_MASK;
+                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_FLASH_MODE_OFFSET, registerValue);
             }
 
-            flashEnableWrReg = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET);
+            registerValue = ReadRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET);
             // Enable flash
-            if ((flashEnableWrReg & Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK) != Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK)
+            if ((registerValue & Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK) != Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK)
             {
-                flashEnableWrReg = flashEnableWrReg | Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK;
-                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET, flashEnableWrReg);
+                registerValue = registerValue | Sc17Const.FLASH_CONFIG_CTRL_MACRO_EN_MASK;
+                WriteRegister32(flashControlBase + Sc17Const.REG_FLASH_CTRL_CONFIG_CTRL_OFFSET, registerValue);
 
                 // wait for flash macro to be ready
                 uint flashReady = 0;
