@@ -135,8 +135,8 @@ In this case the programmer will skip the default initialization and try to exec
             {
                 DutId = DutId,
 
-                JobProcess = System.Convert.ToInt32(JobProcessEnum),
-                JobBceProcess = System.Convert.ToInt32(JobBceProcessEnum),
+                JobProcess = Convert.ToInt32(JobProcessEnum),
+                JobBceProcess = Convert.ToInt32(JobBceProcessEnum),
                 IsDebug = false,
 
                 DevId = DevId,
@@ -155,21 +155,21 @@ In this case the programmer will skip the default initialization and try to exec
 
             // One shared data object is passed to boot, ID check, init and erase so they see the
             // same DevId and HasFw state.
-            Sc17Data = new AlgoSoySc17.AlgoSc17Data();
+            Sc17Data = new AlgoSc17Data();
             Sc17Data.Init(this);
 
             //Create Algo designated Power Up / Power Down Operations
-            PowerUp = new AlgoSoySc17.AlgoSc17PowerUpOperation(FpgaApiMb3V03);
-            PowerDown = new AlgoSoySc17.AlgoSc17PowerDownOperation(FpgaApiMb3V03);
+            PowerUp = new AlgoSc17PowerUpOperation(FpgaApiMb3V03);
+            PowerDown = new AlgoSc17PowerDownOperation(FpgaApiMb3V03);
 
             //Create Pre(Init) Region Operations
-            PreRegionOperations.Add(new AlgoSoySc17.AlgoSc17SetupMicroblaze(FpgaApiMb3V03, Sc17Parms));
-            PreRegionOperations.Add(new AlgoSoySc17.AlgoSc17BootDevice(FpgaApiMb3V03, Sc17Parms, Sc17Data));
-            PreRegionOperations.Add(new AlgoSoySc17.AlgoSc17IdCheck(FpgaApiMb3V03, Sc17Parms, Sc17Data));
-            PreRegionOperations.Add(new AlgoSoySc17.AlgoSc17InitializeDevice(FpgaApiMb3V03, Sc17Parms, Sc17Data));
+            PreRegionOperations.Add(new AlgoSc17SetupMicroblaze(FpgaApiMb3V03, Sc17Parms));
+            PreRegionOperations.Add(new AlgoSc17BootDevice(FpgaApiMb3V03, Sc17Parms, Sc17Data));
+            PreRegionOperations.Add(new AlgoSc17IdCheck(FpgaApiMb3V03, Sc17Parms, Sc17Data));
+            PreRegionOperations.Add(new AlgoSc17InitializeDevice(FpgaApiMb3V03, Sc17Parms, Sc17Data));
 
             // Create Erase Operation
-            EraseOperation = new AlgoSoySc17.AlgoSc17Erase(FpgaApiMb3V03, Sc17Parms, Sc17Data);
+            EraseOperation = new AlgoSc17Erase(FpgaApiMb3V03, Sc17Parms, Sc17Data);
 
             // The same empty dictionary instance is shared by both regions.
             var eraseProperties = new Dictionary<string, string>();

@@ -1,5 +1,4 @@
 using AlgoBase;
-using AlgoSoySc17;
 using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoSoySc17

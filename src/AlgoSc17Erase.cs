@@ -34,7 +34,7 @@ namespace AlgoSoySc17
         {
             //CMDSEQ Regions
             UInt32 cmdSeqFlashEnd = (_parms.SkipErasingOfLastSector == true) ? (_parms.CmdSeqFlashSize - _parms.SectorSize) : (_parms.CmdSeqFlashSize);
-            UInt32 cmdSeqFlashStart = (UInt32)((_parms.SkipErasingOfFirstSector == true) ? (_parms.SectorSize) : (0));
+            UInt32 cmdSeqFlashStart = (_parms.SkipErasingOfFirstSector == true) ? (_parms.SectorSize) : (0);
 
             //Erase CMDSEQ Flash
             UInt32 error = EraseFlash(Sc17Const.FLASH_CTRL_BASE_ADDRESS, cmdSeqFlashStart, cmdSeqFlashEnd, "CMDSEQ");

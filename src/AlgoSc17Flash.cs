@@ -20,7 +20,7 @@ namespace AlgoSoySc17
         /// regionSize is divided by PageSize to get the slice count, so a size that is not a whole
         /// number of pages loses its last partial page.
         /// </summary>
-        public AlgoSc17Flash(string name, uint flashRegBaseAddress, long memoryMapOffset, long regionSize, byte blankState, IDictionary<string, string> regionFeature, AlgoPhy.IAlgoFpgaApi api, Sc17Parms parameters, uint partitionOffset = 0)
+        public AlgoSc17Flash(string name, uint flashRegBaseAddress, long memoryMapOffset, long regionSize, byte blankState, IDictionary<string, string> regionFeature, IAlgoFpgaApi api, Sc17Parms parameters, uint partitionOffset = 0)
             : base(name, (regionSize / parameters.PageSize), parameters.PageSize, 0, blankState, parameters.PageSize, false, memoryMapOffset,
                 regionFeature)
         {

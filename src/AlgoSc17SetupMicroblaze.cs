@@ -95,12 +95,12 @@ namespace AlgoSoySc17
 
 		#endregion
 
-		public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
+		public bool Validate(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}
 
-		public virtual bool Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
+		public virtual bool Test(Collection<DriverValidationError> errors)
 		{
 			return false;
 		}
