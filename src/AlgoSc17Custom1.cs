@@ -20,7 +20,7 @@ namespace AlgoSoySc17
 		/// Enables or disables the erase of all blocks
 		/// </summary>
 		[ProcessAttributes("Erase Selection:", "It will enable or disable the Erase All Blocks operation", typeof(JobBceProcessErase))]
-		public Enum JobBceProcessEnum { get; set; }
+		public new Enum JobBceProcessEnum { get; set; }
 
 		/// <summary>
 		/// Fixed SC1721 settings. DriverId is derived from DeviceId, Version, AlgoTypeVersion and
