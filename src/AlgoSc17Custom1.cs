@@ -204,19 +204,19 @@ In this case the programmer will skip the default initialization and try to exec
 						// then 0x20000. Each offset step must come right before its Program and
 						// Verify.
 						queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperationsSet2[0], null));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 0 }));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { (int)RegionNames.CpuFlash }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CpuFlash }));
 
 						queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperationsSet2[1], null));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 0 }));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { (int)RegionNames.CpuFlash }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CpuFlash }));
 					}
 
 					if (enabledRegions != null && enabledRegions.Length > 0 &&
 						enabledRegions.Contains((int)RegionNames.CmdseqFlash))
 					{
-						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { 1 }));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 1 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Program, null, new[] { (int)RegionNames.CmdseqFlash }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CmdseqFlash }));
 					}
 				}
 
@@ -232,16 +232,16 @@ In this case the programmer will skip the default initialization and try to exec
 						// Verify-only mode follows the same offset order, so each copy is checked
 						// at its own partition.
 						queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperationsSet2[0], null));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CpuFlash }));
 
 						queue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperationsSet2[1], null));
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 0 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CpuFlash }));
 					}
 
 					if (enabledRegions != null && enabledRegions.Length > 0 &&
 						enabledRegions.Contains((int)RegionNames.CmdseqFlash))
 					{
-						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { 1 }));
+						queue.Enqueue(new DriverOperation(DriverOperationType.Verify, null, new[] { (int)RegionNames.CmdseqFlash }));
 					}
 				}
 

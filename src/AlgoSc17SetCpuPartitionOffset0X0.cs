@@ -40,8 +40,8 @@ namespace AlgoSoySc17
 		{
 			// Indices 0 and 2 must match the position of the operations in region 0's list that
 			// handle the partition command. The return values of Put are ignored.
-			_parms.AlgoRef.MemoryRegions[0].Operations[0].Put("CpuFlashPartitionStart0x0");
-			_parms.AlgoRef.MemoryRegions[0].Operations[2].Put("CpuFlashPartitionStart0x0");
+			_parms.AlgoRef.MemoryRegions[(int)RegionNames.CpuFlash].Operations[0].Put("CpuFlashPartitionStart0x0");
+			_parms.AlgoRef.MemoryRegions[(int)RegionNames.CpuFlash].Operations[2].Put("CpuFlashPartitionStart0x0");
 		}
 
 		public bool Validate(Collection<DriverValidationError> errors)

@@ -40,8 +40,8 @@ namespace AlgoSoySc17
 		{
 			// Same indices as the 0x0 variant. Both classes must stay in step with region 0's
 			// operation list.
-			_parms.AlgoRef.MemoryRegions[0].Operations[0].Put("CpuFlashPartitionStart0x20000");
-			_parms.AlgoRef.MemoryRegions[0].Operations[2].Put("CpuFlashPartitionStart0x20000");
+			_parms.AlgoRef.MemoryRegions[(int)RegionNames.CpuFlash].Operations[0].Put("CpuFlashPartitionStart0x20000");
+			_parms.AlgoRef.MemoryRegions[(int)RegionNames.CpuFlash].Operations[2].Put("CpuFlashPartitionStart0x20000");
 		}
 
 		public bool Validate(Collection<DriverValidationError> errors)
